@@ -41,12 +41,14 @@ namespace NMPB.Recorder
       {
         var current = list_of_notes.Last;
         // Walks back from the tail so that time-ordered input costs one step; a note earlier than
-        // every stored note still lands after First, so ordering is only kept from the second
-        // element on.
+        // every stored note goes first.
         while (note.Time < current.Value.Time && current != list_of_notes.First)
           current = current.Previous;
 
-        list_of_notes.AddAfter(current, note);
+        if (note.Time < current.Value.Time)
+          list_of_notes.AddFirst(note);
+        else
+          list_of_notes.AddAfter(current, note);
       }
     }
 

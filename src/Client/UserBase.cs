@@ -1,0 +1,9 @@
+namespace NMPB.Client
+{
+  public class UserBase
+  {
+    public string Auid;
+    public string Name;
+    public string Color;
+  }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace NMPB.Client
+{
+  public class UserBaseEventArgs : EventArgs
+  {
+    public UserBase User;
+  }
+}
