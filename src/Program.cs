@@ -6,16 +6,13 @@ namespace NMPB.Recorder
 {
   public static class Program
   {
-    /// <summary>
-    /// NMPB.Recorder.exe SERVER_URL [ROOM]
-    /// </summary>
     [STAThread]
     public static void Main(string[] args)
     {
       var player = new Player(new Uri(args[0]), args.Length > 1 ? args[1] : "lobby");
       var recorder = new Recorder(player);
       var form = new Form { Text = "NMPB Recorder" };
-      var panel = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoScroll = true };
+      var panel = new FlowLayoutPanel { Dock = DockStyle.Fill };
       var buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, AutoSize = true };
       form.Controls.Add(panel);
       form.Controls.Add(buttons);

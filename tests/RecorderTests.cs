@@ -16,7 +16,7 @@ using Xunit;
 namespace NMPB.Recorder.Tests
 {
   /// <summary>
-  /// The stand-in piano server, built by the README's test command, for the whole run.
+  /// The stand-in piano server, built by the README's test command.
   /// </summary>
   public class Server : IDisposable
   {
@@ -48,10 +48,9 @@ namespace NMPB.Recorder.Tests
 
     private static void WaitFor(Func<bool> done)
     {
-      var watch = Stopwatch.StartNew();
-      while (!done())
+      for (var i = 0; !done(); i++)
       {
-        Assert.True(watch.ElapsedMilliseconds < 5000, "timed out");
+        Assert.True(i < 500, "timed out");
         Application.DoEvents();
         Thread.Sleep(10);
       }
@@ -63,9 +62,7 @@ namespace NMPB.Recorder.Tests
       WaitFor(() => _recorder.Names.Count > 0);
     }
 
-    /// <summary>
-    /// Another player of the room, played by the test; single quotes stand for double ones.
-    /// </summary>
+    // Another player, played by the test: ' stands for ".
     private static ClientWebSocket Join(string name)
     {
       var socket = new ClientWebSocket();
@@ -80,9 +77,9 @@ namespace NMPB.Recorder.Tests
       socket.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Text, true, CancellationToken.None).Wait();
     }
 
-    private static void Play(ClientWebSocket socket, long time, string notes)
+    private static void Play(ClientWebSocket socket, long time, string note)
     {
-      Send(socket, "{'m':'n','t':" + time + ",'n':[" + notes + "]}");
+      Send(socket, "{'m':'n','t':" + time + ",'n':[" + note + "]}");
     }
 
     private static MidiEventCollection Read(Action<string> save)
@@ -97,13 +94,11 @@ namespace NMPB.Recorder.Tests
       return string.Join(", ", track.OfType<NoteEvent>().Select(e => $"{e.CommandCode} {e.NoteNumber} {e.Velocity} @{e.AbsoluteTime}"));
     }
 
-    /// <summary>
-    /// The saved players' notes by track name, after the tempo track.
-    /// </summary>
+    // The players' notes by track name.
     private Dictionary<string, string> Save()
     {
       var events = Read(_recorder.Save);
-      Assert.Contains(events[0], e => e is TempoEvent tempo && tempo.MicrosecondsPerQuarterNote == 192000);
+      Assert.Contains(events[0], e => (e as TempoEvent)?.MicrosecondsPerQuarterNote == 192000);
       return events.Skip(1).ToDictionary(track => track.OfType<TextEvent>().Single().Text, Notes);
     }
 
@@ -173,16 +168,10 @@ namespace NMPB.Recorder.Tests
     public void ClosesEachNoteOfATrack()
     {
       var care = new CareTrack();
-      care.Add(60, new CareTrack.Note(1000, 64, false));
-      // A re-strike within NoteLength.
-      care.Add(62, new CareTrack.Note(0, 64, false));
-      care.Add(62, new CareTrack.Note(200, 64, false));
-      // Two strikes at one instant.
-      care.Add(64, new CareTrack.Note(0, 64, false));
-      care.Add(64, new CareTrack.Note(0, 64, false));
-      // A note earlier than every stored note of its key.
-      care.Add(65, new CareTrack.Note(1000, 64, false));
-      care.Add(65, new CareTrack.Note(500, 64, false));
+      // Key 60 alone, 62 struck again within NoteLength, 64 twice at one instant, 65 before its
+      // stored note.
+      foreach (var (key, time) in new[] { (60, 1000), (62, 0), (62, 200), (64, 0), (64, 0), (65, 1000), (65, 500) })
+        care.Add(key, new CareTrack.Note(time, 64, false));
 
       var track = Read(file =>
       {
@@ -192,7 +181,7 @@ namespace NMPB.Recorder.Tests
           sequence.Save(file);
         }
       })[0];
-      string Key(int key) => Notes(track.Where(e => e is NoteEvent note && note.NoteNumber == key)).Replace(key + " 64 ", "");
+      string Key(int key) => Notes(track.Where(e => (e as NoteEvent)?.NoteNumber == key)).Replace(key + " 64 ", "");
       Assert.Equal("NoteOn @1000, NoteOff @1500", Key(60));
       Assert.Equal("NoteOn @0, NoteOff @199, NoteOn @200, NoteOff @700", Key(62));
       Assert.Equal("NoteOn @0, NoteOn @0, NoteOff @500, NoteOff @500", Key(64));

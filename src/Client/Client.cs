@@ -14,9 +14,7 @@ namespace NMPB.Client
     private readonly Uri _server;
     private readonly string _room;
     private long _offset;
-    /// <summary>
-    /// Players of the room by their participant id.
-    /// </summary>
+    // Players of the room by participant id.
     protected readonly Dictionary<string, UserBase> Users = new Dictionary<string, UserBase>();
     public event EventHandler<UserBaseEventArgs> UserUpdated;
     public event EventHandler<UserBaseEventArgs> UserLeft;

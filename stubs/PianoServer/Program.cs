@@ -17,10 +17,11 @@ while (true)
 
 long Now() => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
 
-JsonObject Message(string kind, JsonObject player = null)
+// A "p" message: the player's object.
+JsonNode P(JsonObject player)
 {
-  var message = (JsonObject)player?.DeepClone() ?? new JsonObject();
-  message["m"] = kind;
+  var message = (JsonObject)player.DeepClone();
+  message["m"] = "p";
   return message;
 }
 
@@ -52,18 +53,18 @@ void Handle(WebSocket socket, JsonObject me, JsonNode message)
     case "ch":
       players[socket] = me;
       var ppl = new JsonArray(players.Values.Select(player => player.DeepClone()).ToArray());
-      Send(socket, new JsonObject { ["m"] = "ch", ["ch"] = new JsonObject { ["_id"] = message["_id"]?.DeepClone() }, ["p"] = me["id"].DeepClone(), ["ppl"] = ppl });
-      SendOthers(socket, Message("p", me));
+      Send(socket, new JsonObject { ["m"] = "ch", ["ch"] = new JsonObject { ["_id"] = message["_id"]?.DeepClone() }, ["p"] = (string)me["id"], ["ppl"] = ppl });
+      SendOthers(socket, P(me));
       break;
     case "userset":
       foreach (var key in new[] { "name", "color" })
         if (message["set"]?[key] is JsonNode value)
           me[key] = value.DeepClone();
       foreach (var other in players.Keys)
-        Send(other, Message("p", me));
+        Send(other, P(me));
       break;
     case "n":
-      message["p"] = me["id"].DeepClone();
+      message["p"] = (string)me["id"];
       message["t"] ??= Now();
       SendOthers(socket, message);
       break;
@@ -98,7 +99,7 @@ async Task Serve(HttpListenerContext context)
   lock (players)
   {
     players.Remove(socket);
-    SendOthers(socket, new JsonObject { ["m"] = "bye", ["p"] = me["id"].DeepClone() });
+    SendOthers(socket, new JsonObject { ["m"] = "bye", ["p"] = (string)me["id"] });
   }
   socket.Dispose();
 }

@@ -36,20 +36,14 @@ namespace Sanford.Multimedia.Midi
 
   public class MetaTextBuilder
   {
-    private readonly MetaType _type;
-    private readonly string _text;
     public MidiMessage Result;
 
     public MetaTextBuilder(MetaType type, string text)
     {
-      _type = type;
-      _text = text;
+      Result = new MidiMessage { Event = new TextEvent(text, (MetaEventType)type, 0) };
     }
 
-    public void Build()
-    {
-      Result = new MidiMessage { Event = new TextEvent(_text, (MetaEventType)_type, 0) };
-    }
+    public void Build() { }
   }
 
   public class Track
