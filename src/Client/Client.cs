@@ -71,7 +71,7 @@ namespace NMPB.Client
     {
       var kind = (string)message["m"];
       if (kind == "hi" || kind == "t")
-        _offset = (long)message["t"] - DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+        _offset += (long)message["t"] - GetSTime();
       if (kind == "hi")
         Send(new JObject { ["m"] = "ch", ["_id"] = _room });
       if (kind == "ch")
