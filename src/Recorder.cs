@@ -8,7 +8,7 @@ namespace NMPB.Recorder
   public class Recorder
   {
     private Player _client;
-    private Dictionary<string, CareTrack> _tracks;
+    private Dictionary<string, CareTrack> _tracks = new Dictionary<string, CareTrack>();
     /// <summary>
     /// Server time when recording began, shifted forward on resume so paused spans leave no gap.
     /// </summary>

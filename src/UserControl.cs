@@ -47,8 +47,9 @@ namespace NMPB.Recorder
 
       // Only adds; unchecking is handled by the CheckedChanged handler, so Checked never loses ids
       // here.
-      if (checkbox.Checked)
-        Checked.Add(e.User.Auid);
+      lock (Checked)
+        if (checkbox.Checked)
+          Checked.Add(e.User.Auid);
 
       try
       {
@@ -96,10 +97,12 @@ namespace NMPB.Recorder
 
       var name = checkbox.Name.Substring(1);
 
-      if (checkbox.Checked)
-        Checked.Add(name);
-      else
-        Checked.Remove(name);
+      // Locked as UpdateUsers adds from the client's thread.
+      lock (Checked)
+        if (checkbox.Checked)
+          Checked.Add(name);
+        else
+          Checked.Remove(name);
     }
   }
 }

@@ -108,6 +108,7 @@ namespace NMPB.Recorder.Tests
       Start();
       var ann = Join("Ann");
       var bob = Join("Bob");
+      Assert.Empty(Save());
       _recorder.StartRecord();
       Play(ann, _recorder.StartTime + 100, "{'n':'c3','v':'0.5'}");
       Play(bob, _recorder.StartTime + 250, "{'n':'a-1','v':0.25,'d':50}");
