@@ -70,10 +70,11 @@ namespace NMPB.Client
     protected virtual void Handle(JObject message)
     {
       var kind = (string)message["m"];
-      if (kind == "hi" || kind == "t")
-        _offset += (long)message["t"] - GetSTime();
       if (kind == "hi")
+      {
+        _offset += (long)message["t"] - GetSTime();
         Send(new JObject { ["m"] = "ch", ["_id"] = _room });
+      }
       if (kind == "ch")
         foreach (var player in message["ppl"])
           Update(player);

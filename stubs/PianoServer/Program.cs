@@ -47,9 +47,6 @@ void Handle(WebSocket socket, JsonObject me, JsonNode message)
     case "hi":
       Send(socket, new JsonObject { ["m"] = "hi", ["t"] = Now(), ["u"] = me.DeepClone() });
       break;
-    case "t":
-      Send(socket, new JsonObject { ["m"] = "t", ["t"] = Now() });
-      break;
     case "ch":
       players[socket] = me;
       var ppl = new JsonArray(players.Values.Select(player => player.DeepClone()).ToArray());
