@@ -96,8 +96,7 @@ namespace NMPB.Recorder
             }
           }
 
-          var x = current.Next;
-          current = x;
+          current = current.Next;
         } while (current != null);
       }
     }
