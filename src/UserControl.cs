@@ -12,7 +12,7 @@ namespace NMPB.Recorder
     private Client.Client _client;
     public Dictionary<string, CheckBox> Users = new Dictionary<string, CheckBox>();
     public HashSet<string> Checked = new HashSet<string>();
-    public bool ChekedByDefault = true;
+    public bool CheckedByDefault = true;
 
     public UserControl(FlowLayoutPanel panel, Client.Client client)
     {
@@ -77,7 +77,7 @@ namespace NMPB.Recorder
       _panel.Invoke(new Action(() =>
       {
         var checkbox = new CheckBox();
-        checkbox.Checked = ChekedByDefault;
+        checkbox.Checked = CheckedByDefault;
         // The "U" prefix is stripped again in the CheckedChanged handler to recover the id.
         checkbox.Name = "U" + user.Auid;
         checkbox.AutoSize = true;
