@@ -35,9 +35,9 @@ namespace NMPB.Recorder
         Names[e.User.Auid] = e.User.Name;
     }
 
-    private static int Clamp(int val, int a, int b)
+    private static int Clamp(int val, int min, int max)
     {
-      return val < a ? a : val > b ? b : val;
+      return val < min ? min : val > max ? max : val;
     }
 
     public void StartRecord()
@@ -110,14 +110,14 @@ namespace NMPB.Recorder
       {
         file_sequence.Add(tempo_track);
 
-        foreach (var tracks in _tracks)
+        foreach (var entry in _tracks)
         {
-          var track = tracks.Value.ToTrack(NoteLength);
+          var track = entry.Value.ToTrack(NoteLength);
 
           // Tracks of players never seen in UserUpdated are saved unnamed.
-          if (Names.ContainsKey(tracks.Key))
+          if (Names.ContainsKey(entry.Key))
           {
-            var name = new MetaTextBuilder(MetaType.TrackName, Names[tracks.Key]);
+            var name = new MetaTextBuilder(MetaType.TrackName, Names[entry.Key]);
             name.Build();
             track.Insert(0, name.Result);
           }
